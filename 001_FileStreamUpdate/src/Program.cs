@@ -5,7 +5,6 @@ using System.Data.SqlClient;
 using System.Data.SqlTypes;
 using System.IO;
 using System.Data;
-using System.Runtime.Remoting.Contexts;
 using System.Security.Principal;
 using System.Configuration;
 
