@@ -57,6 +57,8 @@ namespace Program
                             cmd.Connection = cn;
                             cmd.ExecuteNonQuery();
                         }
+
+                        result = blob.GetBlobId();
                     }
 
                     // Commits only if every step above finished without throwing.
@@ -64,7 +66,6 @@ namespace Program
                 } 
             }
 
-            // The result is never assigned, so this always returns null.
             return result;
         }
 
