@@ -3,7 +3,6 @@
 // apart from their text: SELECT TOP(n) <list> FROM table [WHERE column = 'text'] and
 // INSERT INTO table [(columns)] [OUTPUT <list>] VALUES (<values>); any other statement throws.
 using System.Collections.Generic;
-using System.Data.SqlTypes;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -207,11 +206,6 @@ namespace System.Data.SqlClient
         public string GetString(int i)
         {
             return (string)GetValue(i);
-        }
-
-        public SqlBytes GetSqlBytes(int i)
-        {
-            return new SqlBytes(GetValue(i) as byte[]);
         }
 
         public void Dispose()

@@ -36,8 +36,6 @@ namespace FileStreamUpdate
                     while (reader.Read())
                     {
                         string serverPath = reader.GetString(0);
-                        SqlBytes selectedByteArray = reader.GetSqlBytes(1);
-                        byte[] buffer = selectedByteArray.Buffer;
 
                         // Opening for Write replaces the column's whole content, so after commit
                         // the photo holds exactly the one byte written below.

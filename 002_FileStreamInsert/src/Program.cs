@@ -40,7 +40,6 @@ namespace FileStreamInsert
                     // The path from PathName() is usable only together with the transaction
                     // context from the same row and transaction.
                     var filePath = Reader.GetString(0);
-                    byte[] txContext = Reader.GetSqlBytes(1).Buffer;
 
                     // create a file(a columnvalue) in NTFS
                     SqlFileStream sqlFileStream = new SqlFileStream(filePath, (byte[])Reader.GetValue(1), FileAccess.Write, FileOptions.None, 0);

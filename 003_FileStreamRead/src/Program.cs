@@ -30,8 +30,6 @@ namespace FileStreamRead
                         string path = reader.GetString(0);
 
                         // read the photo
-                        byte[] transactionContext = reader.GetSqlBytes(1).Buffer;
-
                         // The path and context must come from the same row and transaction; the
                         // stream is valid only until that transaction commits.
                         SqlFileStream stream = new SqlFileStream(path,
